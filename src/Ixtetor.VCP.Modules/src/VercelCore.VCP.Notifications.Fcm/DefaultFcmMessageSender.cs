@@ -11,8 +11,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using EvreVex.Galralin.Notifications.AppNotifications;
-using Ixtetor.Vcp.Caching;
-using Ixtetor.Vcp.DependencyInjection;
+using Ixtetor.Galralin.Caching;
+using Ixtetor.Galralin.DependencyInjection;
 
 namespace EvreVex.Galralin.Notifications.Fcm;
 
@@ -22,12 +22,12 @@ public class DefaultFcmMessageSender : IFcmMessageSender, ITransientDependency
     public ILogger<DefaultFcmMessageSender> Logger { get; }
     protected IDistributedCache<FcmTokenCacheItem> TokenCache { get; }
     protected FcmTokenOptions Options { get; }
-    protected VcpNotificationsFcmOptions NotificationsOptions { get; }
+    protected GalralinNotificationsFcmOptions NotificationsOptions { get; }
 
     public DefaultFcmMessageSender(
         IDistributedCache<FcmTokenCacheItem> tokenCache,
         IOptionsMonitor<FcmTokenOptions> options,
-        IOptionsMonitor<VcpNotificationsFcmOptions> notificationOptions,
+        IOptionsMonitor<GalralinNotificationsFcmOptions> notificationOptions,
         ILogger<DefaultFcmMessageSender> logger)
     {
         TokenCache = tokenCache;

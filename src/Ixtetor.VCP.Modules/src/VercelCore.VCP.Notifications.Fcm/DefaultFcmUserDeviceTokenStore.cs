@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixtetor.Vcp.DependencyInjection;
-using Ixtetor.Vcp.IdentityDevice.Devices;
+using Ixtetor.Galralin.DependencyInjection;
+using Ixtetor.Galralin.IdentityDevice.Devices;
 
 namespace EvreVex.Galralin.Notifications.Fcm;
 

@@ -1,0 +1,7 @@
+using Ixtetor.Galralin.Modularity;
+
+namespace EvreVex.Galralin.Notifications;
+
+public class GalralinNotificationsModule : GalralinModule
+{
+}

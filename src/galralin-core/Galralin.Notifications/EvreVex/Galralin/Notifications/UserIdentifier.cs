@@ -1,0 +1,6 @@
+namespace EvreVex.Galralin.Notifications;
+
+public class UserIdentifier
+{
+    public Guid UserId { get; set; }
+}
