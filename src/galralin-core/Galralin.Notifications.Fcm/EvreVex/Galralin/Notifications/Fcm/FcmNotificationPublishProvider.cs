@@ -45,8 +45,8 @@ public class FcmNotificationPublishProvider : NotificationPublishProvider
     protected override async Task PublishAsync([NotNull] NotificationInfo notification, [NotNull] IEnumerable<UserIdentifier> identifiers, CancellationToken cancellationToken = default)
     {
         var subscribeUserIds = identifiers.Select(x => x.UserId);
-        var uids = await FcmUserDeviceTokenStore.GetBindRegistrationTokensAsync(subscribeUserIds, cancellationToken);
-        if (!uids.Any())
+        var registrationTokens = await FcmUserDeviceTokenStore.GetBindRegistrationTokensAsync(subscribeUserIds, cancellationToken);
+        if (!registrationTokens.Any())
         {
             Logger.LogWarning(
                 "Fcm: no DeviceToken {notificationName} {subscribeUserIds}",
@@ -61,7 +61,7 @@ public class FcmNotificationPublishProvider : NotificationPublishProvider
         data["notificationId"] = notification.Id;
 
         var (title, message) = await GetTitleMessageAsync(notification);
-        var result = await FcmMessageSender.SendAsync(uids, title, message, data, cancellationToken);
+        var result = await FcmMessageSender.SendAsync(registrationTokens, title, message, data, cancellationToken);
 
         await PublishTokenToRemoveIfNeededAsync(result);
 
