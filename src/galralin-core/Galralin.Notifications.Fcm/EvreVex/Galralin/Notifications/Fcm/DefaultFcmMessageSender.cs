@@ -175,8 +175,7 @@ public class DefaultFcmMessageSender : IFcmMessageSender, ITransientDependency
         var result = new List<string>(registrationTokens.Count);
         foreach (var token in registrationTokens)
         {
-            var valid = await IsValidToken(token);
-            if (valid)
+            if (await IsValidToken(token))
                 result.Add(token);
         }
         return result;
